@@ -13,6 +13,7 @@ namespace BrariVo.Infrastructure.FileService.BlobStorage
     {
         private readonly CloudStorageAccount storageAccount;
         private readonly CloudBlobClient blobClient;
+        private const long defaultPreSignedURLSeconds = 3600;
 
         /// <summary>
         /// Init azure blog storage with connection string.
@@ -96,7 +97,31 @@ namespace BrariVo.Infrastructure.FileService.BlobStorage
             string blobContainerName = ExtractRootDirectoryName(path);
             CloudBlobContainer container = this.blobClient.GetContainerReference(blobContainerName);
             bool exists = await container.ExistsAsync().ConfigureAwait(false);
-            if (exists)
+            string localPath = RemoveRootDirectoryNameFromPath(path);
+            if (exists && !string.IsNullOrEmpty(localPath))
+            {
+                //Below the container only the blobs under the directory (its marker blob included) go
+                if (!localPath.EndsWith(this.pathSeparator.ToString()))
+                {
+                    localPath = localPath + this.pathSeparator;
+                }
+
+                exists = false;
+                BlobContinuationToken continuationToken = null;
+                do
+                {
+                    BlobResultSegment resultSegment = await container.ListBlobsSegmentedAsync(localPath, true, BlobListingDetails.None, null, continuationToken, null, null).ConfigureAwait(false);
+                    foreach (CloudBlockBlob blob in resultSegment.Results.OfType<CloudBlockBlob>())
+                    {
+                        await blob.DeleteIfExistsAsync().ConfigureAwait(false);
+                        exists = true;
+                    }
+
+                    continuationToken = resultSegment.ContinuationToken;
+                }
+                while (continuationToken != null);
+            }
+            else if (exists)
             {
                 await container.DeleteAsync().ConfigureAwait(false);
             }
@@ -281,9 +306,11 @@ namespace BrariVo.Infrastructure.FileService.BlobStorage
             await this.DeleteFileAsync(from);
         }
 
-        public override Task<IList<CloudBlockBlob>> SearchAsync(string directoryPath, string termToSearch)
+        public override async Task<IList<CloudBlockBlob>> SearchAsync(string directoryPath, string termToSearch)
         {
-            throw new NotImplementedException();
+            //NOTE: Only the files of this one directory, its sub-directories are not searched
+            List<CloudBlockBlob> files = await this.FilesListAsync(directoryPath).ConfigureAwait(false);
+            return files.Where(f => ExtractFileName(f.Name).Contains(termToSearch)).ToList();
         }
 
         public override async Task<CloudBlockBlob> DownloadFileAsync(string fullFilePath)
@@ -301,12 +328,25 @@ namespace BrariVo.Infrastructure.FileService.BlobStorage
 
         public override string GetPreSignedURL(string container, string fileName)
         {
-            throw new NotImplementedException();
+            return GetPreSignedURL(container, fileName, defaultPreSignedURLSeconds);
         }
 
         public override string GetPreSignedURL(string container, string fileName, long seconds)
         {
-            throw new NotImplementedException();
+            //NOTE: container is a directory path whose root segment is the blob container
+            string localPath = RemoveRootDirectoryNameFromPath(container);
+            if (!localPath.EndsWith(this.pathSeparator.ToString()) && !string.IsNullOrEmpty(localPath))
+            {
+                localPath = localPath + this.pathSeparator;
+            }
+
+            CloudBlockBlob file = this.blobClient.GetContainerReference(ExtractRootDirectoryName(container)).GetBlockBlobReference(localPath + fileName);
+            string signature = file.GetSharedAccessSignature(new SharedAccessBlobPolicy
+            {
+                Permissions = SharedAccessBlobPermissions.Read,
+                SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddSeconds(seconds),
+            });
+            return file.Uri.AbsoluteUri + signature;
         }
 
         public override Task UploadFileAsync(string fullFilePath, Stream content)

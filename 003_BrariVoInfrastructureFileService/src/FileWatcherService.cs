@@ -107,7 +107,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                             }
                             else
                             {
-                                storagePathFileDirectory = string.Format(imagesCatalogCodePathFormat, importsFolder.Value, diretoryWithoutPathRoot.Replace(@"\" + file.FileName, string.Empty));
+                                storagePathFileDirectory = string.Format(imagesCatalogCodePathFormat, importsFolder.Value, diretoryWithoutPathRoot.Replace(Path.DirectorySeparatorChar + file.FileName, string.Empty));
 
                                 fileService.UploadFileAsync(
                                     storagePathFileDirectory,

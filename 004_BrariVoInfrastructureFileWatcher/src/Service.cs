@@ -7,6 +7,7 @@ using BrariVo.Infrastructure.FileService.FileWatcher;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -17,9 +18,9 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
 {
     public class Service
     {
-        private const string importFolderPathFormat = @"{0}\{1}\imports";
-        private const string imagesFolderPathFormat = @"{0}\{1}\images\";
-        private const string flipbooksFolderPathFormat = @"{0}\{1}\flipbooks";
+        private static readonly string importFolderPathFormat = Path.Combine("{0}", "{1}", "imports");
+        private static readonly string imagesFolderPathFormat = Path.Combine("{0}", "{1}", "images") + Path.DirectorySeparatorChar;
+        private static readonly string flipbooksFolderPathFormat = Path.Combine("{0}", "{1}", "flipbooks");
         private FileWatcherService<CloudBlockBlob, CloudBlobDirectory> fileWatcher;
         private string rootFolderPath;
         Timer timer;
@@ -77,7 +78,7 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
             fileWatcher = new FileWatcherService<CloudBlockBlob, CloudBlobDirectory>(blobService);
             appSettings = new FileWatcherSettings();
             rootFolderPath = string.IsNullOrEmpty(Properties.Settings.Default.RootFolderPath) ? @"C:\DataSynq" : Properties.Settings.Default.RootFolderPath;
-            if (rootFolderPath.EndsWith("\\")) rootFolderPath = rootFolderPath.Substring(0, rootFolderPath.Length - 1);
+            if (rootFolderPath.EndsWith(Path.DirectorySeparatorChar.ToString())) rootFolderPath = rootFolderPath.Substring(0, rootFolderPath.Length - 1);
             appSettings.RootFolderPath = rootFolderPath;
             appSettings.ImportsFolderPathFormat = importFolderPathFormat;
             appSettings.ImagesFolderPathFormat = imagesFolderPathFormat;
@@ -106,8 +107,8 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
                 }
             }
             if (appSettings.SyncKeys.Count == 0) throw new ArgumentException("Not found synchronization keys for current company");
-            fileWatcher.Start(appSettings);
             fileWatcher.OnLogError += FileWatcher_OnLogError;
+            fileWatcher.Start(appSettings);
             SaveStatus();
             ScheduleServiceStatusCheckTimer();
             return true;
