@@ -30,10 +30,7 @@ namespace BrariVo.Infrastructure.FileService.BlobStorage
         private async Task<CloudBlobContainer> GetBlobsContainerAsync(string blobContainerName)
         {
             CloudBlobContainer container = this.blobClient.GetContainerReference(blobContainerName);
-            if (!await container.ExistsAsync().ConfigureAwait(false))
-            {
-                await container.CreateAsync().ConfigureAwait(false);
-            }
+            await container.CreateIfNotExistsAsync().ConfigureAwait(false);
 
             return container;
         }

@@ -11,7 +11,7 @@ namespace BrariVo.Domain.Common
 
         public static string ToJSON(this object value)
         {
-            return JsonConvert.SerializeObject(value);
+            return JsonConvert.SerializeObject(value, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
         }
     }
 }
