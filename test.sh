@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds everything and runs the tests under Mono, against Azurite and the stub data-sync API
 # (started here when they are not already running). Ends with the line "N passed, N failed".
-set -eu
+set -euo pipefail
 cd "$(dirname "$0")"
 scripts/services.sh start
 dotnet build BrariVo.slnx -nologo -v quiet

@@ -52,7 +52,7 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
 
         private void SaveStatus()
         {
-            string currentVersion = typeof(Program).Assembly.FullName.Split(',')[1].Replace("Version=", "");
+            string currentVersion = typeof(Program).Assembly.FullName.Split(',')[1].Replace("Version=", "").Trim();
             using (HttpClient httpClient = new HttpClient())
             {
                 httpClient.BaseAddress = new Uri(ConfigurationManager.AppSettings["DataSyncEndpointsBaseUrl"]);
