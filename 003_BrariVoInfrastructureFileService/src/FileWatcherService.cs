@@ -7,7 +7,9 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace BrariVo.Infrastructure.FileService.FileWatcher
 {
@@ -69,8 +71,8 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     }
                     catch (IOException ex) when (ex.Message.Contains("process cannot access the file"))
                     {
-                        flipbooksCollection.Remove(file);
-                        flipbooksCollection.Add(file);
+                        // Retried a second later, under the watchers' lock.
+                        Task.Delay(1000).ContinueWith(t => { lock (this) { flipbooksCollection.Remove(file); flipbooksCollection.Add(file); } });
                     }
                     catch (Exception ex)
                     {
@@ -123,8 +125,8 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     }
                     catch (IOException ex) when (ex.Message.Contains("process cannot access the file"))
                     {
-                        imagesCollection.Remove(file);
-                        imagesCollection.Add(file);
+                        // Retried a second later, under the watchers' lock.
+                        Task.Delay(1000).ContinueWith(t => { lock (this) { imagesCollection.Remove(file); imagesCollection.Add(file); } });
                     }
                     catch (IOException ex) when (ex.Message.StartsWith("Could not find file", StringComparison.OrdinalIgnoreCase))
                     {
@@ -163,8 +165,8 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     }
                     catch (IOException ex) when (ex.Message.Contains("process cannot access the file"))
                     {
-                        importsCollection.Remove(file);
-                        importsCollection.Add(file);
+                        // Retried a second later, under the watchers' lock.
+                        Task.Delay(1000).ContinueWith(t => { lock (this) { importsCollection.Remove(file); importsCollection.Add(file); } });
                     }
                     catch (Exception ex)
                     {
@@ -294,6 +296,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
 
         #region Events watchers
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnImportsChanged(object source, FileSystemEventArgs e)
         {
             DirectoryInfo fileInfo = new DirectoryInfo(e.FullPath);
@@ -303,6 +306,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnImagesChanged(object source, FileSystemEventArgs e)
         {
             DirectoryInfo fileInfo = new DirectoryInfo(e.FullPath);
@@ -319,6 +323,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     if (catalogoImagesWatchers.TryGetValue(e.FullPath, out watcher))
                     {
                         watcher.Created -= OnImagesChanged;
+                        watcher.Dispose();
                         watcher = null;
                         catalogoImagesWatchers.Remove(e.FullPath);
                     }
@@ -340,6 +345,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnFlipBooksChanged(object source, FileSystemEventArgs e)
         {
             DirectoryInfo fileInfo = new DirectoryInfo(e.FullPath);
@@ -349,6 +355,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnRenamedImageCatalogFolder(object source, RenamedEventArgs e)
         {
             if (new DirectoryInfo(e.FullPath).Exists)
@@ -367,6 +374,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnImportWatcherError(object source, System.IO.ErrorEventArgs e)
         {
             if (e.GetException().GetType() == typeof(System.IO.InternalBufferOverflowException))
@@ -427,6 +435,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     && extension.Equals(pdfExtension, StringComparison.OrdinalIgnoreCase);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnImagesWatcherError(object sender, System.IO.ErrorEventArgs e)
         {
             if (e.GetException().GetType() == typeof(System.IO.InternalBufferOverflowException))
@@ -460,7 +469,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
 
                     if (directoryCatalog.GetFiles().Length == 0)
                     {
-                        directoryCatalog.Delete(true);
+                        DeleteDirectory(directoryCatalog.FullName);
                     }
                     else
                     {
@@ -496,6 +505,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
             catalogoImagesWatchers.Add(folderPath, watcher);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnFlipbooksWatcherError(object sender, System.IO.ErrorEventArgs e)
         {
             if (e.GetException().GetType() == typeof(System.IO.InternalBufferOverflowException))
@@ -571,6 +581,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
             flipbooksPathFormat = $"/{containerName}/flipbooks/{{0}}";
         }
         
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start(FileWatcherSettings appSettings)
         {
             Settings = appSettings;
@@ -596,6 +607,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
             SetupImagesWatchers();
             SetupFlipbooksWatchers();
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
             foreach (var watcher in catalogoImagesWatchers.Values)

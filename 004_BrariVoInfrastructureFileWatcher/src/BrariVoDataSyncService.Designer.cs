@@ -29,7 +29,7 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "FileWatcherService";
+            this.ServiceName = "BrariVo Data Sync Service";
         }
 
         #endregion

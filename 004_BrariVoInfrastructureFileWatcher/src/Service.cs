@@ -25,6 +25,7 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
         private string rootFolderPath;
         Timer timer;
         FileWatcherSettings appSettings;
+        private readonly object timerLock = new object();
 
         private void ScheduleServiceStatusCheckTimer()
         {
@@ -46,8 +47,17 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
         private void TimerElapsed(object sender, ElapsedEventArgs e)
         {
             timer.Stop(); // Just for safety
-            SaveStatus();
-            ScheduleServiceStatusCheckTimer();
+            timer.Dispose();
+            try
+            {
+                SaveStatus();
+            }
+            finally
+            {
+                // A failed report still schedules the next one, unless the service has stopped.
+                lock (timerLock)
+                    if (appSettings != null) ScheduleServiceStatusCheckTimer();
+            }
         }
 
         private void SaveStatus()
@@ -119,8 +129,12 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
             fileWatcher.Stop();
             fileWatcher.OnLogError -= FileWatcher_OnLogError;
             fileWatcher = null;
-            appSettings = null;
-            timer.Stop();
+            lock (timerLock)
+            {
+                appSettings = null;
+                timer.Stop();
+                timer.Dispose();
+            }
 
             System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(rootFolderPath ?? "");
 

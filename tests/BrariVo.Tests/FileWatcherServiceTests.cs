@@ -34,7 +34,7 @@ namespace BrariVo.Tests
         }
 
         /// <summary>Starts a watcher with its settings filled the way Service.Start fills them.</summary>
-        private void StartWatcher(string containerName = null, EventHandler<LogEventErrorArgs> onLogError = null)
+        private void StartWatcher(string containerName = null, EventHandler<LogEventErrorArgs> onLogError = null, bool deleteFileAfterSync = true)
         {
             watcher = containerName == null
                 ? new FileWatcherService<CloudBlockBlob, CloudBlobDirectory>(blobs)
@@ -47,6 +47,7 @@ namespace BrariVo.Tests
                 ImportsFolderPathFormat = Path.Combine("{0}", "{1}", "imports"),
                 ImagesFolderPathFormat = Path.Combine("{0}", "{1}", "images") + Path.DirectorySeparatorChar,
                 FlipbooksFolderPathFormat = Path.Combine("{0}", "{1}", "flipbooks"),
+                DeleteFileAfterSync = deleteFileAfterSync,
             });
         }
 
@@ -89,6 +90,18 @@ namespace BrariVo.Tests
 
             TestEnvironment.DropFile(Path.Combine(Folder("images"), "CAT01"), "side.jpeg");
             Assert.IsTrue(Uploaded($"/manufacturers/images/{syncKey}/CAT01/side.jpeg"));
+        }
+
+        [Test]
+        public void ACatalogFolderWithOnlySubfoldersIsKeptWhenFilesAreKept()
+        {
+            string nested = Path.Combine(Folder("images"), "CAT03", "sub");
+            Directory.CreateDirectory(nested);
+            File.WriteAllText(Path.Combine(nested, "kept.png"), "image");
+
+            StartWatcher(deleteFileAfterSync: false);
+
+            Assert.IsTrue(File.Exists(Path.Combine(nested, "kept.png")));
         }
 
         [Test]

@@ -3,8 +3,13 @@ using Newtonsoft.Json.Linq;
 using NUnit.Framework;
 using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Threading;
+using Timer = System.Timers.Timer;
 using WinServiceSettings = BrariVo.Infrastructure.FileWatcher.WinService.Properties.Settings;
 
 namespace BrariVo.Tests
@@ -36,6 +41,7 @@ namespace BrariVo.Tests
         {
             if (service != null)
                 service.Stop();
+            service = null;
         }
 
         private static ArgumentException StartRefused(string companyId, string secretKey)
@@ -86,6 +92,39 @@ namespace BrariVo.Tests
             service = null;
 
             Assert.IsFalse(Directory.Exists(WinServiceSettings.Default.RootFolderPath));
+        }
+
+        [Test]
+        public void AStatusReportThatFailsStillSchedulesTheNextOne()
+        {
+            StartService();
+            FieldInfo timerField = typeof(Service).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance);
+            var first = (Timer)timerField.GetValue(service);
+            string workDirectory = TestContext.CurrentContext.WorkDirectory;
+            Process api = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(workDirectory, ".run", "datasync-api.pid"))));
+            api.Kill();
+            api.WaitForExit();
+            try
+            {
+                first.Interval = 1;
+                for (int i = 0; i < 100 && timerField.GetValue(service) == first; i++)
+                    Thread.Sleep(100);
+
+                var next = (Timer)timerField.GetValue(service);
+                Assert.AreNotSame(first, next);
+                Assert.IsTrue(next.Enabled);
+            }
+            finally
+            {
+                Process.Start(new ProcessStartInfo("bash", "scripts/services.sh start") { WorkingDirectory = workDirectory, UseShellExecute = false }).WaitForExit();
+            }
+        }
+
+        [Test]
+        public void ErrorsAreLoggedUnderTheSourceTheInstallerRegisters()
+        {
+            ServiceInstaller installer = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single();
+            Assert.AreEqual(installer.ServiceName, new BrariVoDataSyncService().EventLog.Source);
         }
 
         [Test]
