@@ -71,8 +71,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     }
                     catch (IOException ex) when (ex.Message.Contains("process cannot access the file"))
                     {
-                        // Retried a second later, under the watchers' lock.
-                        Task.Delay(1000).ContinueWith(t => { lock (this) { flipbooksCollection.Remove(file); flipbooksCollection.Add(file); } });
+                        AddAgainLater(flipbooksCollection, file);
                     }
                     catch (Exception ex)
                     {
@@ -125,8 +124,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     }
                     catch (IOException ex) when (ex.Message.Contains("process cannot access the file"))
                     {
-                        // Retried a second later, under the watchers' lock.
-                        Task.Delay(1000).ContinueWith(t => { lock (this) { imagesCollection.Remove(file); imagesCollection.Add(file); } });
+                        AddAgainLater(imagesCollection, file);
                     }
                     catch (IOException ex) when (ex.Message.StartsWith("Could not find file", StringComparison.OrdinalIgnoreCase))
                     {
@@ -165,8 +163,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                     }
                     catch (IOException ex) when (ex.Message.Contains("process cannot access the file"))
                     {
-                        // Retried a second later, under the watchers' lock.
-                        Task.Delay(1000).ContinueWith(t => { lock (this) { importsCollection.Remove(file); importsCollection.Add(file); } });
+                        AddAgainLater(importsCollection, file);
                     }
                     catch (Exception ex)
                     {
@@ -293,6 +290,12 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
         }
 
         #endregion
+
+        /// <summary>Adds a file that is still locked once more a second later, under the watchers' lock.</summary>
+        private void AddAgainLater(ObservableCollection<FileModel> collection, FileModel file)
+        {
+            Task.Delay(1000).ContinueWith(t => { lock (this) { collection.Remove(file); collection.Add(file); } });
+        }
 
         #region Events watchers
 

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
-using System.Threading;
 using Timer = System.Timers.Timer;
 using WinServiceSettings = BrariVo.Infrastructure.FileWatcher.WinService.Properties.Settings;
 
@@ -107,8 +106,7 @@ namespace BrariVo.Tests
             try
             {
                 first.Interval = 1;
-                for (int i = 0; i < 100 && timerField.GetValue(service) == first; i++)
-                    Thread.Sleep(100);
+                TestEnvironment.WaitFor(() => timerField.GetValue(service) != first);
 
                 var next = (Timer)timerField.GetValue(service);
                 Assert.AreNotSame(first, next);
