@@ -5,7 +5,7 @@
 # Usage: scripts/service.sh start|stop
 set -eu
 cd "$(dirname "$0")/.."
-bin="$PWD/004_BrariVoInfrastructureFileWatcher/src/bin/Debug/net48"
+bin="$PWD/BrariVo.Infrastructure.FileWatcher.WinService/bin/Debug/net48"
 lock="$PWD/.run/service.lock"
 
 case "${1:-start}" in
