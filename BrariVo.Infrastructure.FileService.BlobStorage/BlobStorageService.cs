@@ -58,8 +58,7 @@ namespace BrariVo.Infrastructure.FileService.BlobStorage
                 }
 
                 var foderBlockBlob = container.GetBlockBlobReference(localPath);
-                string content = string.Empty;
-                using (System.IO.Stream stream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(content)))
+                using (System.IO.Stream stream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(string.Empty)))
                 {
                     await foderBlockBlob.UploadFromStreamAsync(stream);
                 }
@@ -250,7 +249,6 @@ namespace BrariVo.Infrastructure.FileService.BlobStorage
 
         public override async Task<Stream> DownloadFileAsStreamAsync(string path, string fileName)
         {
-            //NOTE: return null if the specified file doesn't exist into file system (file not found)
             Stream result = null;
 
             //NOTE: return null if the specified file doesn't exist into file system (file not found)

@@ -92,14 +92,14 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                         using (var fileStream = File.Open(file.FullPath, FileMode.Open, FileAccess.Read))
                         {
                             var diretoryWithoutPathRoot = new StringBuilder(file.FullPath);
-                            var importsFolder = Settings.SyncKeys.First(k => file.FullPath.Contains(string.Format(Settings.ImagesFolderPathFormat, Settings.RootFolderPath, k.Key)));
-                            diretoryWithoutPathRoot.Replace(string.Format(Settings.ImagesFolderPathFormat, Settings.RootFolderPath, importsFolder.Key), string.Empty);
+                            var imagesFolder = Settings.SyncKeys.First(k => file.FullPath.Contains(string.Format(Settings.ImagesFolderPathFormat, Settings.RootFolderPath, k.Key)));
+                            diretoryWithoutPathRoot.Replace(string.Format(Settings.ImagesFolderPathFormat, Settings.RootFolderPath, imagesFolder.Key), string.Empty);
 
                             string storagePathFileDirectory;
 
                             if (diretoryWithoutPathRoot.ToString().Equals(file.FileName, StringComparison.OrdinalIgnoreCase))
                             {
-                                storagePathFileDirectory = string.Format(imagesPathFormat, importsFolder.Value);
+                                storagePathFileDirectory = string.Format(imagesPathFormat, imagesFolder.Value);
 
                                 fileService.UploadFileAsync(
                                     storagePathFileDirectory,
@@ -108,7 +108,7 @@ namespace BrariVo.Infrastructure.FileService.FileWatcher
                             }
                             else
                             {
-                                storagePathFileDirectory = string.Format(imagesCatalogCodePathFormat, importsFolder.Value, diretoryWithoutPathRoot.Replace(Path.DirectorySeparatorChar + file.FileName, string.Empty));
+                                storagePathFileDirectory = string.Format(imagesCatalogCodePathFormat, imagesFolder.Value, diretoryWithoutPathRoot.Replace(Path.DirectorySeparatorChar + file.FileName, string.Empty));
 
                                 fileService.UploadFileAsync(
                                     storagePathFileDirectory,

@@ -37,7 +37,7 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
                 scheduledTime = scheduledTime.AddMinutes(10);
             }
 
-            double tickTime = (double)(scheduledTime - DateTime.Now).TotalMilliseconds;
+            double tickTime = (scheduledTime - DateTime.Now).TotalMilliseconds;
             timer = new Timer(tickTime);
             timer.Elapsed += new ElapsedEventHandler(TimerElapsed);
             // Start the timer
@@ -77,7 +77,7 @@ namespace BrariVo.Infrastructure.FileWatcher.WinService
                 using (var payload = new ByteArrayContent(content))
                 {
                     payload.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    var response = httpClient.PostAsync(ConfigurationManager.AppSettings["SaveStatusLogsEndpointUrl"], payload).Result;
+                    httpClient.PostAsync(ConfigurationManager.AppSettings["SaveStatusLogsEndpointUrl"], payload).Wait();
                 }
             }
         }

@@ -17,7 +17,7 @@ namespace BrariVo.Infrastructure.FileService.Models
 		where TFileInfo : class
 		where TDirectoryInfo : class
 	{
-		private const char path_Separator = '/';
+		private const char defaultPathSeparator = '/';
 
 		public abstract Task<TFileInfo> CopyAsync(string from, string to);
 		public abstract Task<TDirectoryInfo> CreateDirectoryAsync(string directoryPath);
@@ -38,7 +38,7 @@ namespace BrariVo.Infrastructure.FileService.Models
 		/// <summary>
 		/// Defaults to '/'. The helpers use this property rather than the constant.
 		/// </summary>
-		protected virtual char pathSeparator => path_Separator;
+		protected virtual char pathSeparator => defaultPathSeparator;
 
 		/// <summary>
 		/// Extract the root directory name from the path. This method is case
@@ -109,10 +109,10 @@ namespace BrariVo.Infrastructure.FileService.Models
 
 		public string ExtractFileName(string fullFilePath)
 		{
-			var impl = fullFilePath.Split(pathSeparator);
+			var pathSegments = fullFilePath.Split(pathSeparator);
 			// Split always returns at least one element. A path with no separator comes back
 			// whole, and one ending in "/" gives an empty name.
-			return impl[impl.Length - 1];
+			return pathSegments[pathSegments.Length - 1];
 		}
 
 		public abstract string GetPreSignedURL(string directory, string fileName);
